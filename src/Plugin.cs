@@ -1057,5 +1057,19 @@ namespace ValheimMod1
                 }
             }
         }
+
+        [HarmonyPatch(typeof(SpawnSystem), "Awake")]
+        public static class KindredSpawnSystemPatch
+        {
+            /// <summary>
+            /// Each zone's SpawnSystem wakes as its zone loads, after the world init above. A system
+            /// that already holds our entry is skipped by InjectOwnSpawnEntry.
+            /// </summary>
+            private static void Postfix(SpawnSystem __instance)
+            {
+                if (Plugin.Instance == null || Plugin.Instance.s_kindredPrefab == null) return;
+                Plugin.Instance.InjectOwnSpawnEntry(__instance);
+            }
+        }
     }
 }
