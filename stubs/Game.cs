@@ -10,8 +10,8 @@ using UnityEngine;
 public class Heightmap
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, BlackForest = 2 }
-    public enum BiomeArea { Everything = 3 }
+    public enum Biome { Meadows = 1, BlackForest = 2 }
+    public enum BiomeArea { Everything }
 }
 
 public class Skills
@@ -103,7 +103,7 @@ public class ZNetView : MonoBehaviour
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, ForestMonsters }
+    public enum Faction { ForestMonsters }
     private static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public Faction m_faction;
