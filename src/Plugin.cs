@@ -1062,13 +1062,12 @@ namespace ValheimMod1
         public static class KindredSpawnSystemPatch
         {
             /// <summary>
-            /// Each zone's SpawnSystem wakes as its zone loads, after the world init above. A system
-            /// that already holds our entry is skipped by InjectOwnSpawnEntry.
+            /// Each zone's SpawnSystem wakes as its zone loads. InjectOwnSpawnEntry does nothing
+            /// while the prefab is not loaded and skips a system that already holds our entry.
             /// </summary>
             private static void Postfix(SpawnSystem __instance)
             {
-                if (Plugin.Instance == null || Plugin.Instance.s_kindredPrefab == null) return;
-                Plugin.Instance.InjectOwnSpawnEntry(__instance);
+                Plugin.Instance?.InjectOwnSpawnEntry(__instance);
             }
         }
     }
