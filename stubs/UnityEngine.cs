@@ -22,7 +22,7 @@ namespace UnityEngine
             clone.SetActive(false);
             clone.transform.position = position;
             foreach (var c in original.m_components)
-                clone.m_components.Add(c.CloneTo(clone));
+                clone.Attach(c.CloneTo());
             clone.SetActive(original.activeSelf);
             return clone;
         }
@@ -41,10 +41,9 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
 
-        internal Component CloneTo(GameObject go)
+        internal Component CloneTo()
         {
             var c = (Component)MemberwiseClone();
-            c.gameObject = go;
             c.m_awoken = false;
             return c;
         }
@@ -86,9 +85,11 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() where T : class =>
             GetComponent<T>() ?? transform.m_children.Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
 
-        public T AddComponent<T>() where T : Component, new()
+        public T AddComponent<T>() where T : Component, new() => (T)Attach(new T());
+
+        internal Component Attach(Component c)
         {
-            var c = new T { gameObject = this };
+            c.gameObject = this;
             m_components.Add(c);
             if (m_inScene && activeSelf) c.Wake();
             return c;
@@ -161,9 +162,7 @@ namespace UnityEngine
                 var types = typeof(AssetBundle).Assembly;
                 foreach (var type in asset.types)
                 {
-                    var c = (Component)Activator.CreateInstance(types.GetType(type) ?? types.GetType("UnityEngine." + type));
-                    c.gameObject = go;
-                    go.m_components.Add(c);
+                    go.Attach((Component)Activator.CreateInstance(types.GetType(type) ?? types.GetType("UnityEngine." + type)));
                 }
                 m_loaded[name] = go;
             }
