@@ -611,6 +611,9 @@ namespace ValheimMod1
                 if (pre != null)
                 {
                     mine.m_offspring = pre;
+                    // Setup doubled the cap because the game counts a self-offspring twice;
+                    // another offspring prefab is counted once, so the cap is the head count.
+                    if (pre != s_kindredPrefab) mine.m_maxCreatures = BreedMaxCreatures;
                 }
                 else
                 {
@@ -846,7 +849,8 @@ namespace ValheimMod1
             procreation.m_spawnOffsetMax = 2.5f;
             procreation.m_spawnRandomDirection = true;
 
-            // The config value is a head count; the internal counter is doubled.
+            // The config value is a head count; the internal counter is doubled while the
+            // offspring is self.
             procreation.m_maxCreatures = BreedMaxCreatures * 2;
             }
 
@@ -997,11 +1001,12 @@ namespace ValheimMod1
                         s_kindredPrefab, ch.transform.position, proc.m_totalCheckRange, false, false);
                     int partners = SpawnSystem.GetNrOfInstances(
                         s_kindredPrefab, ch.transform.position, proc.m_partnerCheckRange, false, true);
-                    // maxCreatures / 2 is integer division, undoing the doubling done at setup.
+                    // With self as offspring, maxCreatures / 2 is integer division, undoing the
+                    // doubling done at setup.
                     args.Context.AddString(
                         $"  breeding: love={proc.GetLovePoints()}/{proc.m_requiredLovePoints} " +
                         $"pregnant={pregNow} ready={proc.ReadyForProcreation()} " +
-                        $"pop={population}/{proc.m_maxCreatures}(internal, head cap ~{proc.m_maxCreatures / 2}) " +
+                        $"pop={population}/{proc.m_maxCreatures}(internal, head cap ~{(proc.m_offspring == s_kindredPrefab ? proc.m_maxCreatures / 2 : proc.m_maxCreatures)}) " +
                         $"partners={partners}(need >=2)");
                 }
 

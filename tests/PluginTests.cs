@@ -105,7 +105,7 @@ public class PluginTests : IDisposable
 
         var boar = ZNetScene.instance.GetPrefab("Boar");
         var proc = Kindred.GetComponent<Procreation>();
-        Assert.Same(boar, proc.m_offspring);
+        Assert.Equal((boar, 8), (proc.m_offspring, proc.m_maxCreatures));
         Assert.Same(boar.GetComponent<Procreation>().m_loveEffects, proc.m_loveEffects);
         Assert.Same(boar.GetComponent<Procreation>().m_birthEffects, proc.m_birthEffects);
 
