@@ -715,9 +715,9 @@ namespace ValheimMod1
 
             // The new list is a component on the SpawnSystem's own GameObject and is appended to
             // its m_spawnLists beside the existing lists.
-            var list2 = ss.gameObject.AddComponent<SpawnSystemList>();
-            list2.m_spawners.Add(spawn);
-            ss.m_spawnLists.Add(list2);
+            var ownList = ss.gameObject.AddComponent<SpawnSystemList>();
+            ownList.m_spawners.Add(spawn);
+            ss.m_spawnLists.Add(ownList);
             // Counts injected lists across all SpawnSystems. Only the first injection is logged;
             // kindredstatus reports the total.
             s_spawnInjectedLists++;
