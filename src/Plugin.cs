@@ -1045,15 +1045,15 @@ namespace ValheimMod1
                 try
                 {
                     new Terminal.ConsoleCommand("spawnkindred", "Spawns a Kindred mob near the player.",
-                        (Terminal.ConsoleEvent)((Terminal.ConsoleEventArgs args) =>
+                        (Terminal.ConsoleEventArgs args) =>
                         {
                             Plugin.Instance.SpawnKindred(args);
-                        }), true, false, false, false, false, false, null, false, false, false);
+                        }, true, false, false, false, false, false, null, false, false, false);
                     new Terminal.ConsoleCommand("kindredstatus", "Prints Kindred AI diagnostics.",
-                        (Terminal.ConsoleEvent)((Terminal.ConsoleEventArgs args) =>
+                        (Terminal.ConsoleEventArgs args) =>
                         {
                             Plugin.Instance.PrintKindredStatus(args);
-                        }), true, false, false, false, false, false, null, false, false, false);
+                        }, true, false, false, false, false, false, null, false, false, false);
                     Plugin.Instance.Log.LogInfo("[Kindred] Debug commands registered.");
                 }
                 catch (Exception e)
